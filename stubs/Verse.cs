@@ -136,7 +136,10 @@ namespace Verse
             ModsConfig.Active.Clear(); ModsConfig.Active.UnionWith(activePackageIds);
             Defs.Clear(); Find.Log.Clear(); Find.WindowStack.Windows.Clear(); GenTicks.TicksGame = 0;
             foreach (string dll in Directory.GetFiles(Path.Combine(modRoot, "Assemblies"), "*.dll"))
-                assemblies.Add(Assembly.Load(new AssemblyName(Path.GetFileNameWithoutExtension(dll))));
+            {
+                Assembly a = Assembly.Load(new AssemblyName(Path.GetFileNameWithoutExtension(dll)));
+                if (!assemblies.Contains(a)) assemblies.Add(a);
+            }
             using (Stream s = typeof(Def).Assembly.GetManifestResourceStream("GameDefs.xml")) LoadDefs(XDocument.Load(s));
             foreach (string file in Directory.GetFiles(Path.Combine(modRoot, "Defs"), "*.xml", SearchOption.AllDirectories))
                 LoadDefs(XDocument.Load(file));
@@ -147,7 +150,7 @@ namespace Verse
             foreach (XElement e in doc.Root.Elements()) Defs.Add((Def)Fill(Activator.CreateInstance(TypeNamed(e.Name.LocalName)), e));
         }
 
-        internal static IEnumerable<Type> AllTypes => assemblies.Distinct().SelectMany(a => a.GetTypes());
+        internal static IEnumerable<Type> AllTypes => assemblies.SelectMany(a => a.GetTypes());
 
         public static Type TypeNamed(string name) => AllTypes.First(t => t.FullName == name
             || t.Name == name && (t.Namespace == "Verse" || t.Namespace == "RimWorld"));
