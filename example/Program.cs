@@ -65,7 +65,7 @@ while ((line = Console.ReadLine()) != null)
                     Comp_YanshenStone comp = stone.GetComp<Comp_YanshenStone>();
                     bool awake = stone.GetGizmos().OfType<Command>().Any(g => g.defaultLabel == "岩石共鸣");
                     Console.WriteLine($"stone at {stone.Position}: level {comp.currentLevel}, offerings {comp.accumulatedOfferings}, awakened {awake}, "
-                        + $"max hit points {stone.MaxHitPoints}, beauty {stone.def.statBases.Find(s => s.stat == StatDefOf.Beauty).value}, "
+                        + $"max hit points {stone.MaxHitPoints}, beauty {stone.GetStatValue(StatDefOf.Beauty)}, "
                         + $"glow radius {stone.GetComp<CompGlower>().Props.glowRadius}, power output {stone.GetComp<CompPowerTrader>().PowerOutput}");
                 }
                 foreach (Thing t in map.AllThings) Console.WriteLine($"{t.def.defName} x{t.stackCount} at {t.Position}");

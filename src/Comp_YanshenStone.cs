@@ -184,15 +184,11 @@ namespace MoraMod
             if (maxHPField != null)
                 maxHPField.SetValue(parent, currentMaxHP);
             if (parent.HitPoints > currentMaxHP) parent.HitPoints = currentMaxHP;
-            if (parent.def.statBases != null)
-            {
-                StatModifier beauty = parent.def.statBases.Find(sb => sb.stat == StatDefOf.Beauty);
-                if (beauty != null)
-                    beauty.value = 15 + (currentLevel - 1) * 15;
-            }
             CompGlower glow = parent.GetComp<CompGlower>();
             if (glow != null)
             {
+                // The radius goes on this stone's own copy of the def's glower properties.
+                glow.props = (CompProperties)typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(glow.props, null);
                 // Glow radius is 1 at level 1, then 5 at level 2, growing by 5 per level to 40 at
                 // level 9, and 50 at level 10. UpdateLit applies the new radius.
                 if (currentLevel == 1) glow.Props.glowRadius = 1f;
@@ -204,6 +200,11 @@ namespace MoraMod
             if (power != null)
                 power.PowerOutput = 500 + (currentLevel - 1) * 500;
         }
+
+        /// <summary>
+        /// Beauty is added per stone on top of the def's 15, so the stone has 15 more for each level.
+        /// </summary>
+        public override float GetStatOffset(StatDef stat) => stat == StatDefOf.Beauty ? (currentLevel - 1) * 15 : 0f;
 
         /// <summary>
         /// Walks the thresholds with a running total and stops at the first total not yet reached.
@@ -243,8 +244,6 @@ namespace MoraMod
             if (levelIndex < 0) levelIndex = 0;
             if (levelIndex >= probabilities.Length) levelIndex = probabilities.Length - 1;
             float chance = probabilities[levelIndex];
-
-            chance = 1f;
 
             if (!Rand.Chance(chance)) return;
 

@@ -65,6 +65,7 @@ namespace MoraMod
             }
 
             Thing stone = ThingMaker.MakeThing(ThingDef.Named("YanshenStone"));
+            stone.SetFaction(Faction.OfPlayer);
             GenSpawn.Spawn(stone, spawnPos, map, Rot4.North);
         }
         

@@ -9,6 +9,14 @@ namespace RimWorld
     public class StatDef : Def { }
     public class StatModifier { public StatDef stat; public float value; }
 
+    public static class StatExtension
+    {
+        /// <summary>The def's base value plus each comp's offset.</summary>
+        public static float GetStatValue(this Thing thing, StatDef stat)
+            => (thing.def.statBases?.Find(s => s.stat == stat)?.value ?? 0f)
+            + ((thing as ThingWithComps)?.comps.Sum(c => c.GetStatOffset(stat)) ?? 0f);
+    }
+
     public static class StatDefOf { public static StatDef Beauty => DefDatabase<StatDef>.GetNamed("Beauty"); }
     public static class DamageDefOf { public static DamageDef Bomb => DefDatabase<DamageDef>.GetNamed("Bomb"); }
 

@@ -305,6 +305,7 @@ namespace Verse
         public virtual void PostDestroy(DestroyMode mode, Map previousMap) { }
         public virtual void PostExposeData() { }
         public virtual IEnumerable<Gizmo> CompGetGizmosExtra() { yield break; }
+        public virtual float GetStatOffset(StatDef stat) => 0f;
     }
 
     public class CompProperties_Glower : CompProperties

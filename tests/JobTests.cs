@@ -155,9 +155,11 @@ public class JobTests
         for (int i = 0; i < 3; i++) comp.ReceiveOffering();
         Assert.Equal(2, comp.currentLevel);
         Assert.Equal(2000, stone.MaxHitPoints);
-        Assert.Equal(30, stone.def.statBases.Find(s => s.stat == StatDefOf.Beauty).value);
+        Assert.Equal(30, stone.GetStatValue(StatDefOf.Beauty));
         Assert.Equal(5, stone.GetComp<CompGlower>().Props.glowRadius);
         Assert.Equal(1000, stone.GetComp<CompPowerTrader>().PowerOutput);
+        var other = (ThingWithComps)Spawn("YanshenStone", 1, 5, 5);
+        Assert.Equal((15f, 1f), (other.GetStatValue(StatDefOf.Beauty), other.GetComp<CompGlower>().Props.glowRadius));
         Assert.Equal(6, Count("YanshenCoin"));
         Assert.Equal("磐岩巨石升至第 2 级！", Logged("message").Single().text);
     }
@@ -194,6 +196,11 @@ public class JobTests
             seen.Add(letter);
         }
         Assert.Equal(3, seen.Count);
+        comp.accumulatedOfferings = -1000;
+        comp.currentLevel = 1;
+        int start = Find.Log.Count;
+        for (int i = 0; i < 100; i++) comp.ReceiveOffering();
+        Assert.InRange(Logged("letter", start).Count, 1, 20);
     }
 
     [Fact]
@@ -222,7 +229,7 @@ public class JobTests
         comp = stone.GetComp<Comp_YanshenStone>();
         Assert.Equal((2, 3, "岩石共鸣"), (comp.currentLevel, comp.accumulatedOfferings, Gizmo.defaultLabel));
         Assert.Equal(2000, stone.MaxHitPoints);
-        Assert.Equal(30, stone.def.statBases.Find(s => s.stat == StatDefOf.Beauty).value);
+        Assert.Equal(30, stone.GetStatValue(StatDefOf.Beauty));
         Assert.Equal(1000, stone.GetComp<CompPowerTrader>().PowerOutput);
     }
 
