@@ -3,8 +3,8 @@
  * by the dialog's touch option, the gizmos offer an observe command; after that they offer a
  * resonance command. Each resonance consumes Mora near the stone, and ReceiveOffering then counts
  * it, gives rewards and re-derives the level from the offering total. UpdateStoneStats turns
- * currentLevel into hit points, beauty, glow radius and power output; it runs on awakening, on
- * each level-up and after loading. Only the offering count, the level and the awakening flag are
+ * currentLevel into hit points, glow radius and power output; it runs on awakening, on each
+ * level-up and after loading. GetStatOffset turns it into beauty. Only the offering count, the level and the awakening flag are
  * saved.
  */
 using System.Collections.Generic;
@@ -172,8 +172,8 @@ namespace MoraMod
         }
 
         /// <summary>
-        /// Stats scale linearly from level 1: level 3 gives 3000 max hit points, 45 beauty and 1500
-        /// power output.
+        /// Stats scale linearly from level 1: level 3 gives 3000 max hit points and 1500 power
+        /// output.
         /// </summary>
         private void UpdateStoneStats()
         {
