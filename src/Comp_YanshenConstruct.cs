@@ -125,18 +125,18 @@ namespace MoraMod
         /// </summary>
         private void TriggerCargoPodCrash(Map map)
         {
-            IncidentDef occurrences = IncidentDef.Named("ResourcePodCrash");
-            if (occurrences == null) return;
+            IncidentDef cargoPod = IncidentDef.Named("ResourcePodCrash");
+            if (cargoPod == null) return;
 
-            ExecuteIncident(occurrences, map);
-            if (Rand.Chance(0.5f)) ExecuteIncident(occurrences, map);
-            if (Rand.Chance(0.3f)) ExecuteIncident(occurrences, map);
-            if (Rand.Chance(0.1f)) ExecuteIncident(occurrences, map);
+            ExecuteIncident(cargoPod, map);
+            if (Rand.Chance(0.5f)) ExecuteIncident(cargoPod, map);
+            if (Rand.Chance(0.3f)) ExecuteIncident(cargoPod, map);
+            if (Rand.Chance(0.1f)) ExecuteIncident(cargoPod, map);
 
             if (Rand.Chance(0.5f))
             {
-                IncidentDef sub = IncidentDef.Named("ShipChunkDrop");
-                if (sub != null) ExecuteIncident(sub, map);
+                IncidentDef chunk = IncidentDef.Named("ShipChunkDrop");
+                if (chunk != null) ExecuteIncident(chunk, map);
             }
         }
 
