@@ -88,8 +88,7 @@ namespace MoraMod
                 optExit.resolveTree = true;
                 node.options.Add(optActivate);
                 node.options.Add(optExit);
-                Dialog_NodeTree dialog = new Dialog_NodeTree(node, delayInteractivity: false, radioMode: false);
-                Find.WindowStack.Add(dialog);
+                Find.WindowStack.Add(new Dialog_NodeTree(node, delayInteractivity: false, radioMode: false));
             }
         }
 
