@@ -4,8 +4,8 @@
  * resonance command. Each resonance consumes Mora near the stone, and ReceiveOffering then counts
  * it, gives rewards and re-derives the level from the offering total. UpdateStoneStats turns
  * currentLevel into hit points, glow radius and power output; it runs on awakening, on each
- * level-up and after loading. GetStatOffset turns it into beauty. Only the offering count, the level and the awakening flag are
- * saved.
+ * level-up and after loading. GetStatOffset turns it into beauty. Only the offering count, the
+ * level and the awakening flag are saved.
  */
 using System.Collections.Generic;
 using System.Linq;
