@@ -29,7 +29,7 @@ namespace MoraMod
                 // first tick.
                 hasSpawnedInitialStone = true;
                 
-                // 检查地图上是否已经已经有该物体 (无论是新游戏还是从存档读取)
+                // 检查地图上是否已经有该物体 (无论是新游戏还是从存档读取)
                 if (!map.listerBuildings.AllBuildingsColonistOfDef(ThingDef.Named("YanshenStone")).Any())
                 {
                     TrySpawnYanshenStone();
